@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.Ports;
-using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Threading;
@@ -171,7 +170,7 @@ public partial class MainWindow : Window
     private void ShowFirmware()
     {
         firmwareTimer.Stop();
-        string kind = Gen3Protocol.ClassifyFirmware(firmwareReply?.ToString() ?? "", out string fw);
+        string kind = Gen3Protocol.ClassifyFirmware(firmwareReply!.ToString(), out string fw);
         firmwareReply = null;
         Log($"Alıcı yazılımı: {kind}" + (fw.Length > 0 ? $" ({fw})" : ""));
     }
