@@ -109,10 +109,12 @@ public sealed class PacketDecoder
             var jm = JudgeHitRx.Match(ln);
             if (jm.Success) { result.Add(new JudgeHitPacket(int.Parse(jm.Groups["n"].Value), jm.Groups["bits"].Value, ln)); continue; }
             var hm = HitRx.Match(ln);
-            if (hm.Success)
+            // A value or contact time too long for an int is line noise and falls through to text.
+            int t = 0;
+            if (hm.Success && int.TryParse(hm.Groups["v"].Value, out int v) && (!hm.Groups["t"].Success || int.TryParse(hm.Groups["t"].Value, out t)))
             {
-                result.Add(new HitPacket(hm.Groups["src"].Value, int.Parse(hm.Groups["g"].Value), int.Parse(hm.Groups["v"].Value),
-                    hm.Groups["t"].Success ? int.Parse(hm.Groups["t"].Value) : null, ln));
+                result.Add(new HitPacket(hm.Groups["src"].Value, int.Parse(hm.Groups["g"].Value), v,
+                    hm.Groups["t"].Success ? t : null, ln));
                 continue;
             }
             result.Add(new TextPacket(Printable(ln)));

@@ -52,13 +52,15 @@ public class PacketDecoderTests
     [Fact]
     public void Feed_TellsPunchHeadAndBodyHits_AndUnknownJudgeButtons()
     {
-        var p = new PacketDecoder().Feed("bp1 100\nrh1 16000\nrh1 15999\nrb6 100\nj1 111111\n");
+        var p = new PacketDecoder().Feed("bp1 100\nrh1 16000\nrh1 15999\nrb6 100\nj1 111111\nbb1 99999999999\nbb1 5 99999999999\n");
         var hits = p.Take(4).Select(x => Assert.IsType<HitPacket>(x)).ToList();
 
         Assert.Equal(new[] { "yumruk", "yumruk", "kafa", "gövde" }, hits.Select(h => h.Kind));
         Assert.Equal(new[] { true, true, false, false }, hits.Select(h => h.IsPunch));
         Assert.Null(hits[3].ContactTime);
         Assert.Equal("bilinmeyen düğme", Assert.IsType<JudgeHitPacket>(p[4]).Meaning);
+        // A value or contact time too long for an int is noise: shown as text, and the chunk's other packets survive.
+        Assert.Equal(new[] { "bb1 99999999999", "bb1 5 99999999999" }, p.Skip(5).Select(x => Assert.IsType<TextPacket>(x).Text));
     }
 
     [Fact]
