@@ -183,7 +183,7 @@ public sealed class PacketDecoder
         if (jm.Success)
         {
             string n = jm.Groups[1].Value, v = jm.Groups[2].Value.Trim();
-            return "Alıcıda kayıtlı hakem " + n + " ID = " + (v is "" or "0" ? "(atanmamış)" : jm.Groups[2].Value.Trim());
+            return "Alıcıda kayıtlı hakem " + n + " ID = " + (v is "" or "0" ? "(atanmamış)" : v);
         }
         var cm = Regex.Match(line, @"^(?:JudgeCount|judge)=(\d+)$", RegexOptions.IgnoreCase);
         if (cm.Success) return "Alıcıda hakem sayısı = " + cm.Groups[1].Value;
