@@ -1,7 +1,7 @@
 namespace QuanoRio {
 
     /// <summary>
-    /// App
+    /// The WPF application of the scoring table.
     /// </summary>
     public partial class App : System.Windows.Application {
 

@@ -45,7 +45,7 @@ public sealed record TextPacket(string Text) : Packet;
 
 /// <summary>
 /// Incremental decoder for the Gen3 link arriving on a serial stream: raw status text
-/// lines, binary STX/EOT framed status and judge hit packets.
+/// lines, binary SOH/EOT framed status and judge hit packets.
 /// </summary>
 public sealed class PacketDecoder
 {
